@@ -8,9 +8,7 @@ using Xunit;
 public class OffMeshLinkTests {
 	[Fact]
 	public void SystemWalksToStartThenCrossesWithoutAvoidance () {
-		var state = new SystemState(new EntityManager());
-		var system = new OffMeshLinkTraversalSystem();
-		system.OnCreate(ref state);
+		var (state, system) = World();
 		var (entity, ctx) = Agent(state.EntityManager, new float3(0, 0, 1), new float3(3, 2, 5));
 
 		system.OnUpdate(ref state);
@@ -35,9 +33,7 @@ public class OffMeshLinkTests {
 
 	[Fact]
 	public void DestroyAbortsEveryCrossingStillGoing () {
-		var state = new SystemState(new EntityManager());
-		var system = new OffMeshLinkTraversalSystem();
-		system.OnCreate(ref state);
+		var (state, system) = World();
 		var (_, first) = Agent(state.EntityManager, new float3(0, 0, 1), new float3(0, 0, 9));
 		var (_, second) = Agent(state.EntityManager, new float3(1, 0, 0), new float3(9, 0, 0));
 		for (int i = 0; i < 4; i++) system.OnUpdate(ref state);
@@ -69,6 +65,13 @@ public class OffMeshLinkTests {
 	public void ManagedJobRefusesParallelScheduling () {
 		Assert.Throws<InvalidOperationException>(() => ManagedOffMeshLinkTransitionCleanupJob.InternalCompiler.CheckForErrors(2));
 		ManagedOffMeshLinkTransitionCleanupJob.InternalCompiler.CheckForErrors(1);
+	}
+
+	static (SystemState, OffMeshLinkTraversalSystem) World () {
+		var state = new SystemState(new EntityManager());
+		var system = new OffMeshLinkTraversalSystem();
+		system.OnCreate(ref state);
+		return (state, system);
 	}
 
 	/// <summary>An agent at the origin, about to cross from start to end, on a plane turned a quarter about y.</summary>
