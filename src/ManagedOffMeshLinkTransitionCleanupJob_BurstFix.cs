@@ -86,8 +86,8 @@ namespace Pathfinding.ECS {
 			var execute_0_Count = 0;
 			{
 				if (!useEnabledMask) {
-					for (int triIndex = 0; triIndex < count; triIndex++) {
-						var managedLinkInfo = managedLinkInfo_[triIndex];
+					for (int entityIndexInChunk = 0; entityIndexInChunk < count; entityIndexInChunk++) {
+						var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 						this.Execute(managedLinkInfo);
 						execute_0_Count++;
 					}
@@ -106,8 +106,8 @@ namespace Pathfinding.ECS {
 						// Ranges are half-open [start, end), and end is passed back in as the
 						// point where the next search begins.
 						while (EnabledBitUtility.TryGetNextRange(chunkEnabledMask, end, out var start, out end)) {
-							for (int triIndex = start; triIndex < end; triIndex++) {
-								var managedLinkInfo = managedLinkInfo_[triIndex];
+							for (int entityIndexInChunk = start; entityIndexInChunk < end; entityIndexInChunk++) {
+								var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 								this.Execute(managedLinkInfo);
 								execute_0_Count++;
 							}
@@ -117,9 +117,9 @@ namespace Pathfinding.ECS {
 						// The mask has 128 bits, one per entity. ULong0 covers indices 0 to 63, so
 						// this loop must stop at 64 even when the chunk holds more.
 						var count0 = math.min(64, count);
-						for (int triIndex = 0; triIndex < count0; triIndex++) {
+						for (int entityIndexInChunk = 0; entityIndexInChunk < count0; entityIndexInChunk++) {
 							if ((v & 1) != 0) {
-								var managedLinkInfo = managedLinkInfo_[triIndex];
+								var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 								this.Execute(managedLinkInfo);
 								execute_0_Count++;
 							}
@@ -127,9 +127,9 @@ namespace Pathfinding.ECS {
 						}
 						v = chunkEnabledMask.ULong1;
 						// Indices 64 and up read from ULong1, starting again at its bit 0.
-						for (int triIndex = 64; triIndex < count; triIndex++) {
+						for (int entityIndexInChunk = 64; entityIndexInChunk < count; entityIndexInChunk++) {
 							if ((v & 1) != 0) {
-								var managedLinkInfo = managedLinkInfo_[triIndex];
+								var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 								this.Execute(managedLinkInfo);
 								execute_0_Count++;
 							}
