@@ -182,7 +182,7 @@ namespace Pathfinding.ECS {
 		public struct InternalCompilerQueryAndHandleData {
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
 			void __AssignQueries (ref SystemState state) {
-				DefaultQuery = state.GetEntityQuery(new EntityQueryDesc[] { new EntityQueryDesc{ All = new ComponentType[]{typeof(global::Pathfinding.ECS.ManagedAgentOffMeshLinkTraversal) }, Any = new ComponentType[0], None = new ComponentType[0], Disabled = new ComponentType[0], Absent = new ComponentType[0], Options = (EntityQueryOptions)0 }});
+				DefaultQuery = state.GetEntityQuery(new EntityQueryDesc[] { new EntityQueryDesc{ All = new ComponentType[]{typeof(global::Pathfinding.ECS.ManagedAgentOffMeshLinkTraversal) }, Any = new ComponentType[0], None = new ComponentType[0], Disabled = new ComponentType[0], Absent = new ComponentType[0], Options = EntityQueryOptions.Default }});
 			}
 			public void Init (ref SystemState state, bool assignDefaultQuery) {
 				if (assignDefaultQuery) __AssignQueries(ref state);

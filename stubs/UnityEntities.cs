@@ -28,7 +28,7 @@ namespace Unity.Entities {
 
 	public struct EntityCommandBuffer { }
 
-	public enum EntityQueryOptions { }
+	public enum EntityQueryOptions { Default = 0 }
 
 	public struct ComponentType {
 		internal Type type;
