@@ -83,13 +83,11 @@ namespace Pathfinding.ECS {
 		public void Execute (in ArchetypeChunk chunk, int chunkIndexInQuery, bool useEnabledMask, in Unity.Burst.Intrinsics.v128 chunkEnabledMask) {
 			var managedLinkInfo_ = chunk.GetManagedComponentAccessor<ManagedAgentOffMeshLinkTraversal>(ref this.__TypeHandle.__Pathfinding_ECS_ManagedAgentOffMeshLinkTraversal_RW_ComponentTypeHandle, this.__EntityManager);
 			var count = chunk.Count;
-			var execute_0_Count = 0;
 			{
 				if (!useEnabledMask) {
 					for (int entityIndexInChunk = 0; entityIndexInChunk < count; entityIndexInChunk++) {
 						var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 						this.Execute(managedLinkInfo);
-						execute_0_Count++;
 					}
 				} else {
 					// Burst does not whitelist the IAccessor.this[] method, and making that method whitelisted too
@@ -109,7 +107,6 @@ namespace Pathfinding.ECS {
 							for (int entityIndexInChunk = start; entityIndexInChunk < end; entityIndexInChunk++) {
 								var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 								this.Execute(managedLinkInfo);
-								execute_0_Count++;
 							}
 						}
 					} else {
@@ -121,7 +118,6 @@ namespace Pathfinding.ECS {
 							if ((v & 1) != 0) {
 								var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 								this.Execute(managedLinkInfo);
-								execute_0_Count++;
 							}
 							v >>= 1;
 						}
@@ -131,7 +127,6 @@ namespace Pathfinding.ECS {
 							if ((v & 1) != 0) {
 								var managedLinkInfo = managedLinkInfo_[entityIndexInChunk];
 								this.Execute(managedLinkInfo);
-								execute_0_Count++;
 							}
 							v >>= 1;
 						}
